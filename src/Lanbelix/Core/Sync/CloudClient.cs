@@ -7,14 +7,6 @@ using Lanbelix.Core.Store;
 
 namespace Lanbelix.Core.Sync;
 
-public enum CloudErrorKind { Transport, Http, Decode }
-
-public sealed class CloudException(CloudErrorKind kind, int status, string message) : Exception(message)
-{
-	public CloudErrorKind Kind { get; } = kind;
-	public int Status { get; } = status;
-}
-
 /// <summary>The cloud API client plus blob transfers.</summary>
 public sealed class CloudClient
 {
@@ -146,7 +138,7 @@ public sealed class CloudClient
 		// is ever built without a token.
 		if (token.Length == 0)
 		{
-			throw new CloudException(CloudErrorKind.Decode, 0, "");
+			throw new CloudException(CloudErrorKind.Invalid, 0, "");
 		}
 		// A missing or non-numeric user_id becomes 0 instead of failing.
 		return new CloudSession(token, data["user_id"]?.GetValueKind() == JsonValueKind.Number ? data["user_id"]!.GetValue<int>() : 0);
