@@ -19,7 +19,9 @@ public static class AnthropicClient
     /// non-streaming reply, and hitting it surfaces as a TaskCanceledException in the catch below.
     /// </summary>
     static readonly HttpClient Http = new() { Timeout = TimeSpan.FromMinutes(5) };
-    const string Endpoint = "https://api.anthropic.com/v1/messages";
+    /// <summary>LANBELIX_ANTHROPIC_URL points the client at another endpoint, such as a stand-in on this machine.</summary>
+    static string Endpoint => Environment.GetEnvironmentVariable("LANBELIX_ANTHROPIC_URL") is { Length: > 0 } url
+        ? url : "https://api.anthropic.com/v1/messages";
     const string Version = "2023-06-01";
     const int DefaultMaxTokens = 16000;
 
