@@ -7,13 +7,9 @@ using Avalonia.Media;
 using Avalonia.Markup.Xaml.Styling;
 using Avalonia.Platform;
 using Avalonia.Threading;
-using WelsaTor.Shell;
-using WelsaTor.Smoke;
 using WelsaTor.Views.Sheets;
 using Lanbelix.Core;
-using Lanbelix.Core.Lang;
 using Lanbelix.Core.Model;
-using Lanbelix.Core.Security;
 using Lanbelix.Core.Services;
 using System.IO.Compression;
 using System.Text.Json;
@@ -87,32 +83,12 @@ public partial class NotesView : UserControl
 
     private void InstallNoteDrag()
     {
-        NotesScroll.PointerMoved += async (_, e) =>
-        {
-            if (_notePressAt is not { } start || _notePressId is null) return;
-            if (!e.GetCurrentPoint(NotesScroll).Properties.IsLeftButtonPressed)
-            { _notePressAt = null; _notePressId = null; return; }
-            var pos = e.GetPosition(NotesScroll);
-            // A press counts as a drag only after the pointer moves at least 6 pixels on either
-            // axis. Smaller movement stays a click.
-            if (Math.Abs(pos.Y - start.Y) < 6 && Math.Abs(pos.X - start.X) < 6) return;
-            var id = _notePressId;
-            // The press state is cleared before the await so that further move events during the
-            // drag cannot start a second drag.
-            _notePressAt = null; _notePressId = null;
-            var data = new DataObject();
-            data.Set(NoteDragFormat, id);
-            NotesList.Classes.Add("dragging");
-            // The finally block removes the dragging style and the drop line even if the drag ends
-            // by cancel or exception.
-            try { await DragDrop.DoDragDrop(e, data, DragDropEffects.Move); }
-            finally { NotesList.Classes.Remove("dragging"); ClearDropMarks(); }
-        };
-        NotesScroll.PointerReleased += (_, _) => { _notePressAt = null; _notePressId = null; };
+        NotesScroll.PointerMoved += OnNoteItemMoved;
+        NotesScroll.PointerReleased += OnNoteItemReleased;
         DragDrop.SetAllowDrop(NotesList, true);
         NotesList.AddHandler(DragDrop.DragOverEvent, OnNoteListDragOver);
         NotesList.AddHandler(DragDrop.DropEvent, OnNoteListDrop);
-        NotesList.AddHandler(DragDrop.DragLeaveEvent, (_, _) => ClearDropMarks());
+        NotesList.AddHandler(DragDrop.DragLeaveEvent, OnNotesDragLeave);
     }
 
     /// Zeigt die Drop-Linie nach dem nächsten Layout über der Zeile mit diesem Index.
@@ -391,11 +367,7 @@ public partial class NotesView : UserControl
         _bodyPresenter ??= BodyBox.GetVisualDescendants().OfType<TextPresenter>().FirstOrDefault();
         UpdateBlockCaret();
         _caretBlink = new DispatcherTimer { Interval = TimeSpan.FromSeconds(0.56) };
-        _caretBlink.Tick += (_, _) =>
-        {
-            if (!BodyBox.IsFocused) { BlockCaret.IsVisible = false; return; }
-            BlockCaret.IsVisible = !BlockCaret.IsVisible;
-        };
+        _caretBlink.Tick += OnCaretTick;
         _caretBlink.Start();
     }
 

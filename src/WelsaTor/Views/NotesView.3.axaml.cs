@@ -9,7 +9,6 @@ using Avalonia.Markup.Xaml.MarkupExtensions;
 using WelsaTor.Components;
 using Lanbelix.Core;
 using Lanbelix.Core.Services;
-using WelsaTor.Editing;
 using Avalonia.Media;
 using Avalonia.Platform.Storage;
 using System;

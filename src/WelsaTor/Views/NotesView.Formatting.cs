@@ -70,8 +70,6 @@ public partial class NotesView
         BtnFocusMode.Classes.Set("active", _state.FocusMode);
     }
 
-    private bool FormatMenuOpen => _fmtMenu?.IsOpen == true;
-
     private void OpenFormatMenu()
     {
         // Any earlier popup is closed and removed first, so at most one format popup is ever
@@ -142,7 +140,7 @@ public partial class NotesView
         NotesRoot.Children.Add(_fmtMenu);
         // Light dismiss resets the highlight index, so a later apply with no popup open does
         // nothing.
-        _fmtMenu.Closed += (_, _) => _fmtIndex = -1;
+        _fmtMenu.Closed += OnFormatToggled;
         _fmtMenu.IsOpen = true;
         // The first enabled row is highlighted. If none is enabled, FindIndex gives -1 and nothing
         // is highlighted.

@@ -61,7 +61,7 @@ public partial class NotesView : UserControl
     private string? _notePressId;
 
     private Popup? _fmtMenu;   // kleines Textformat-Menü
-    private readonly List<(MarkdownFormat, Border, bool)> _fmtRows = new();
+    private readonly List<(MarkdownFormat Format, Border Row, bool Enabled)> _fmtRows = new();
     private int _fmtIndex = -1;
 
     private Popup? _displayPopup;

@@ -113,12 +113,12 @@ public sealed class CloudAccountSheet : Sheet
     private readonly AppState _state;
 
     private readonly TextBox _email = Ui.Field("name@example.com", "", false, false, 34);
-    private readonly TextBox _password = Ui.Field("", "", secret: true, height: 34);
-    private readonly TextBox _confirm = Ui.Field("", "", secret: true, height: 34);
+    private readonly TextBox _password = Ui.Field("", "", password: true, height: 34);
+    private readonly TextBox _confirm = Ui.Field("", "", password: true, height: 34);
     private readonly TextBox _first = Ui.Field("", "", false, false, 34);
     private readonly TextBox _last = Ui.Field("", "", false, false, 34);
     private readonly TextBox _server =
-        Ui.Field("https://cloud.lanbelix.example", "", false, false, 34);
+        Ui.Field(CloudClient.DefaultBaseUrl, "", false, false, 34);
     private readonly TextBlock _error = ErrorLabel();
     private readonly TextBlock _mismatch;
     private readonly TextBlock _strengthLabel;
@@ -324,7 +324,7 @@ public sealed class CloudAccountSheet : Sheet
             // An empty field counts as the default. Validate still blocks submitting with an empty
             // server.
             return value.Length == 0
-                   || CloudClient.Normalize(value) == "https://cloud.lanbelix.example";
+                   || CloudClient.Normalize(value) == CloudClient.DefaultBaseUrl;
         }
     }
 

@@ -6,7 +6,6 @@ using Avalonia.Layout;
 using Avalonia.Markup.Xaml.MarkupExtensions;
 using Avalonia.Media;
 using Lanbelix.Core;
-using Lanbelix.Core.Markdown;
 using Lanbelix.Core.Sync;
 
 namespace WelsaTor.Views.Sheets;

@@ -43,6 +43,48 @@ public sealed partial class CredentialEditor : Sheet
     private readonly PasswordGenerator.PassphraseOptions _genPhrase;
     private GenMode _genMode;
 
+    private CredentialEditor(AppState state, Credential entry, bool isNew)
+        : base(isNew ? Tr.L("Neuer Eintrag", "New entry") : entry.Title, 520, 660)
+    {
+        _state = state;
+        _draft = entry;
+        _isNew = isNew;
+        _title = Ui.Field(Tr.L("Titel", "Title"), entry.Title);
+        _username = Ui.Field(Tr.L("Benutzername oder E-Mail", "Username or email"), entry.Username);
+        _password = Ui.Field("", entry.Password, password: true);
+        _notes = Ui.Field(Tr.L("Notizen", "Notes"), entry.Notes, multiline: true);
+        _notes.MinHeight = 70;
+        _folder = Ui.Field(Tr.L("Ordner", "Folder"), entry.Folder);
+        _urlRows = entry.Urls.Count > 0 ? new List<string>(entry.Urls) : [""];
+        _urlHost = Ui.Stack(6);
+        _folderPick = new Button { Padding = new Thickness(10, 6), Background = Brushes.Transparent };
+        _folderPick.Click += (_, _) => ThemedMenu.Flyout(state.Theme, FolderPickMenu()).ShowAt(_folderPick);
+        _strengthHost = new Border { VerticalAlignment = VerticalAlignment.Center };
+        _strengthBar = new Border();
+        _generatorHost = new Border { IsVisible = false };
+        _expiryHost = new Border();
+        _expiryDays = entry.ExpiryDays;
+        _genOptions = new PasswordGenerator.Options();
+        _genPhrase = new PasswordGenerator.PassphraseOptions();
+        _password.TextChanged += (_, _) => RefreshStrength();
+        _folder.TextChanged += (_, _) => RefreshFolderPick();
+
+        RebuildUrlRows();
+        RefreshStrength();
+        RefreshFolderPick();
+        RebuildExpiry();
+        Add(Ui.LabeledField(Tr.L("Titel", "Title"), _title));
+        Add(Ui.LabeledField(Tr.L("Websites", "Websites"), _urlHost));
+        Add(Ui.LabeledField(Tr.L("Benutzername", "Username"), _username));
+        Add(PasswordSection());
+        Add(_generatorHost);
+        Add(Ui.LabeledField(Tr.L("Ordner", "Folder"), Ui.Row("*,Auto", _folder, _folderPick)));
+        Add(Ui.LabeledField(Tr.L("Passwort ändern nach", "Change password after"), _expiryHost));
+        Add(Ui.LabeledField(Tr.L("Notizen", "Notes"), _notes));
+        if (!isNew) Add(MetaLine());
+        Footer(Tr.L("Sichern", "Save"), Save, isNew ? null : () => _ = ConfirmDelete());
+    }
+
     public static async Task Open(Window owner, AppState state, Credential entry, bool isNew)
     {
         var sheet = new CredentialEditor(state, entry, isNew);

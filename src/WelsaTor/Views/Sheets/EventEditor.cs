@@ -28,6 +28,41 @@ public sealed partial class EventEditor : Sheet
     string _calendarId;
     bool _allDay;
 
+    EventEditor(AppState state, CalEvent? existing, DateTime? presetDay)
+        : base(existing == null ? Tr.L("Neuer Termin", "New event") : Tr.L("Termin", "Event"), 500)
+    {
+        _state = state;
+        _isNew = existing == null;
+        // Edits go onto the stored master; an occurrence brings its own times and RECURRENCE-ID.
+        _master = existing == null ? null : state.Dav.Event(existing.Id) ?? existing;
+        var start = presetDay?.Date.AddHours(9) ?? DateTime.Today.AddHours(DateTime.Now.Hour + 1);
+        _event = existing?.Copy() ?? new CalEvent { Start = start, End = start.AddHours(1), CalendarId = state.Dav.WritableCalendars[0].Id };
+        _calendarId = _event.CalendarId;
+        _title = Ui.Field(Tr.L("Titel", "Title"), _event.Summary);
+        _location = Ui.Field(Tr.L("Ort", "Location"), _event.Location);
+        _notes = Ui.Field(Tr.L("Notizen", "Notes"), _event.Notes, multiline: true);
+        _notes.MinHeight = 80;
+        _start = new DateTimePicker(_event.Start);
+        _end = new DateTimePicker(_event.End);
+        _calendarDot = Ui.Dot(CalendarBrush(_calendarId), 10, false);
+        _calendarLabel = Ui.Label(CalendarTitle(_calendarId), 13.5);
+        _calendarPopup = new Popup { Placement = PlacementMode.Bottom, IsLightDismissEnabled = true };
+        _allDayHost = new ContentControl();
+        SetHeaderDot(CalendarBrush(_calendarId));
+
+        Add(Ui.LabeledField(Tr.L("Titel", "Title"), _title));
+        Add(Ui.LabeledField(Tr.L("Kalender", "Calendar"), CalendarPicker()));
+        Add(Ui.Row("*,Auto", Ui.Label(Tr.L("Ganztägig", "All day"), 13.5), _allDayHost));
+        SetAllDay(_event.AllDay);
+        Add(Ui.LabeledField(Tr.L("Beginn", "Start"), _start));
+        Add(Ui.LabeledField(Tr.L("Ende", "End"), _end));
+        Add(Ui.LabeledField(Tr.L("Ort", "Location"), _location));
+        Add(Ui.LabeledField(Tr.L("Notizen", "Notes"), _notes));
+        if (_event.Recurs) Add(InfoRow(Tr.L("Wiederholt sich: ", "Repeats: ") + _event.Rrule));
+        Footer(Tr.L("Sichern", "Save"), OnSave, _isNew ? null : () => _ = OnDelete());
+        SetPrimaryEnabled(!(state.Dav.Calendar(_calendarId)?.ReadOnly ?? false));
+    }
+
     public static async Task Show(Window owner, AppState state, CalEvent? existing, DateTime? presetDay)
     {
         // A new event needs a writable calendar to go into, so with none the editor is not shown;

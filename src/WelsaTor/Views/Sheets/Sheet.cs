@@ -50,7 +50,8 @@ public class Sheet : Window
 
     /// <summary>onSave returns false to keep the sheet open; onDelete, when given, adds a leading
     /// Löschen button.</summary>
-    protected void Footer(string primaryLabel, Func<bool> onSave, Action? onDelete = null, string cancelLabel = "", bool showCancel = true)
+    protected void Footer(string primaryLabel, Func<bool> onSave, Action? onDelete = null, string cancelTitle = "", bool showCancel = true,
+                          bool primaryEnabled = true, bool primaryDestructive = false)
     {
         // Footer may be called again on the same sheet — clear both sides before adding.
         _footerLeft.Children.Clear();
@@ -61,9 +62,9 @@ public class Sheet : Window
         }
         if (showCancel)
         {
-            // An empty cancelLabel means the localized default "Cancel". Cancel closes without
+            // An empty cancelTitle means the localized default "Cancel". Cancel closes without
             // touching Saved.
-            var cancel = Ui.GhostButton(cancelLabel.Length > 0 ? cancelLabel : Tr.L("Abbrechen", "Cancel"), Close);
+            var cancel = Ui.GhostButton(cancelTitle.Length > 0 ? cancelTitle : Tr.L("Abbrechen", "Cancel"), Close);
             // IsCancel lets the platform route Escape to this button as well as the KeyDown
             // handler below.
             cancel.IsCancel = true;
@@ -76,7 +77,8 @@ public class Sheet : Window
                 Saved = true;
                 Close();
             }
-        }, minWidth: 120);
+        }, minWidth: 120, destructive: primaryDestructive);
+        _primary.IsEnabled = primaryEnabled;
         // IsDefault makes Enter trigger the primary button, which is the only way Enter confirms a
         // sheet without Cancel.
         _primary.IsDefault = true;
@@ -117,7 +119,7 @@ public class Sheet : Window
         return label;
     }
 
-    protected static void ShowError(TextBlock label, string message)
+    protected static void ShowError(TextBlock label, string message = "")
     {
         label.Text = message;
         // An empty message hides the label, so ShowError(label, "") clears a shown error.
