@@ -17,7 +17,7 @@ namespace WelsaTor;
 public sealed class MainWindow : Window
 {
     private readonly AppState _state;
-    private readonly ContentControl _area = new();
+    private readonly ContentControl _area = new() { Name = "AreaHost" };
     private readonly TextBlock _title;
     private readonly Panel _overlay = new();
     private readonly Dictionary<AppViewKind, Control> _views = new();

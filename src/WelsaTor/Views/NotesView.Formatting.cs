@@ -335,6 +335,7 @@ public partial class NotesView
             Placement = PlacementMode.BottomEdgeAlignedRight,
             VerticalOffset = 8,
             IsLightDismissEnabled = true,
+            Child = new ContentControl(),
         };
         EditorRoot.Children.Add(popup);
         return popup;
@@ -344,7 +345,9 @@ public partial class NotesView
     {
         // The panel is rebuilt on every change, so checked states and sizes reflect the current
         // prefs.
-        if (_displayPopup is not null) _displayPopup.Child = BuildDisplayOptionsPanel();
+        // A popup shows a child swapped in while it is open without its styles, so the panel is
+        // swapped inside a host that stays.
+        if (_displayPopup?.Child is ContentControl host) host.Content = BuildDisplayOptionsPanel();
     }
 
     // Editor options while the editor shows and preview options while the

@@ -164,7 +164,7 @@ public class Sheet : Window
         this[!BackgroundProperty] = new Avalonia.Markup.Xaml.MarkupExtensions.DynamicResourceExtension("B.Surface");
 
         TextBlock titleText;
-        _body = new StackPanel();
+        _body = new StackPanel { Spacing = 12, Margin = new Thickness(18, 14) };
         _footerLeft = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
         _footerRight = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, HorizontalAlignment = HorizontalAlignment.Right };
 
