@@ -76,6 +76,11 @@ public sealed class MainWindow : Window
             _views[kind] = view = kind switch
             {
                 AppViewKind.Notes => new NotesView(_state),
+                AppViewKind.Tasks => new TasksPage(_state),
+                AppViewKind.Planner => new PlannerPage(_state),
+                AppViewKind.Calendar => new CalendarPage(_state),
+                AppViewKind.Vault => new VaultPage(_state),
+                AppViewKind.Settings => new SettingsPage(_state),
                 _ => new TextBlock { Text = kind.Label(), Margin = new Thickness(24) },
             };
         return view;
@@ -84,7 +89,10 @@ public sealed class MainWindow : Window
     private void ShowArea()
     {
         _title.Text = _state.View.Label();
-        _area.Content = ViewFor(_state.View);
+        var view = ViewFor(_state.View);
+        // The other areas show what the workspace holds now, so they are rebuilt on entry.
+        if (view is AreaPage page) page.Rebuild();
+        _area.Content = view;
     }
 
     private void OnStateChanged(string what)
@@ -94,6 +102,7 @@ public sealed class MainWindow : Window
             case "View": ShowArea(); break;
             case "Notes": NotesView.RefreshAll(); NotesView.LoadSelection(); break;
             case "FocusMode": NotesView.ApplyFocusMode(); break;
+            case "AnthropicKey": NotesView.RefreshAll(); break;
             case "Language":
                 _views.Clear();
                 ShowArea();

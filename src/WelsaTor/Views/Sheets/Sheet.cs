@@ -3,6 +3,7 @@ using Avalonia.Controls;
 using Avalonia.Controls.Shapes;
 using Avalonia.Input;
 using Avalonia.Layout;
+using Avalonia.LogicalTree;
 using Avalonia.Markup.Xaml.MarkupExtensions;
 using Avalonia.Media;
 using Avalonia.VisualTree;
@@ -45,8 +46,15 @@ public class Sheet : Window
 
     protected void Add(Control control) => _body.Children.Add(control);
 
-    /// <summary>Removes all controls from the body.</summary>
-    protected void ClearBody() => _body.Children.Clear();
+    /// <summary>Removes all controls from the body. Sheets rebuild their body around the same field
+    /// instances, so every panel and border below is emptied too and those fields can be placed again.</summary>
+    protected void ClearBody()
+    {
+        var below = _body.GetLogicalDescendants().ToList();
+        foreach (var panel in below.OfType<Panel>()) panel.Children.Clear();
+        foreach (var border in below.OfType<Decorator>()) border.Child = null;
+        _body.Children.Clear();
+    }
 
     /// <summary>onSave returns false to keep the sheet open; onDelete, when given, adds a leading
     /// Löschen button.</summary>
