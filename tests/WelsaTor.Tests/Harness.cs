@@ -11,6 +11,7 @@ using Lanbelix.Core.Store;
 using WelsaTor;
 using WelsaTor.Views;
 using WelsaTor.Views.Sheets;
+using Xunit;
 
 [assembly: AvaloniaTestApplication(typeof(WelsaTor.Tests.TestApp))]
 
@@ -101,6 +102,16 @@ public sealed class Harness
         Settle();
         return Opened.OfType<T>().Last(w => w.IsVisible);
     }
+
+    /// <summary>Runs the dispatcher until <paramref name="done"/> holds, for work that waits on a server.</summary>
+    public static void Until(Func<bool> done)
+    {
+        var end = DateTime.UtcNow.AddSeconds(15);
+        while (!done() && DateTime.UtcNow < end) { Thread.Sleep(20); Settle(); }
+        Assert.True(done(), "timed out");
+    }
+
+    public T Area<T>() where T : Control => (T)Find<ContentControl>("AreaHost").Content!;
 
     public static TextBox Field(Window sheet, string watermark) =>
         sheet.GetVisualDescendants().OfType<TextBox>().First(t => t.Watermark == watermark);
