@@ -149,13 +149,13 @@ public partial class NotesView
     {
         if ((sender as Control)?.DataContext is not NoteRow row || _state.Notes.FirstOrDefault(n => n.Id == row.Id) is not { } note) return;
         e.Handled = true;
-        var menu = ThemedMenu.Flyout(_state.Theme, new List<MenuEntry>
+        var menu = ThemedMenu.Menu(_state.Theme, new List<MenuEntry>
         {
             new() { Title = Tr.L("Drucken …", "Print …"), Icon = "doc.text", Action = () => OpenPrint(note) },
             MenuEntry.Separator(),
             new() { Title = Tr.L("Löschen", "Delete"), Icon = "trash", Destructive = true, Action = () => OpenNoteDelete(note) },
         });
-        menu.ShowAt((Control)sender!, true);
+        menu.Open((Control)sender!);
     }
 
     private async void OpenPrint(Note note)
