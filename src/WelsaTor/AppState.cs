@@ -238,7 +238,7 @@ public sealed class AppState
     {
         if (_notes.FirstOrDefault(n => n.Id == id) is not { } note) return;
         note.Title = title;
-        if (!keepDate) note.Updated = Database.Now;
+        if (!keepDate) Touch(note);
         Save(note);
     }
 
@@ -246,9 +246,15 @@ public sealed class AppState
     {
         if (SelectedNote is not { } note || note.Body == body) return;
         note.Body = body;
-        note.Updated = Database.Now;
+        Touch(note);
         Save(note);
     }
+
+    /// <summary>
+    /// An edit always moves the time forward, also past a seeded time later today, so that the
+    /// cloud sync (the newer version wins) takes it.
+    /// </summary>
+    private static void Touch(Note note) => note.Updated = Math.Max(Database.Now, note.Updated + 0.001);
 
     public void DeleteNote(string id)
     {

@@ -75,7 +75,8 @@ public class ServiceTests
         Assert.True(vault.Save(new Credential { Title = "Bank", Username = "lea", Password = "pin-1234", Folder = "Finanzen" }));
         var note = first.Notes()[0];
         note.Body = "# Geheim\n\nnur für Lea";
-        note.Updated = Database.Now;
+        // An edit moves the time forward, as the program does; the seed may stand later today.
+        note.Updated = Math.Max(Database.Now, note.Updated + 0.001);
         first.UpsertNote(note, 0);
         await one.Sync();
 
