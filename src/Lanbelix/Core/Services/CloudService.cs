@@ -60,13 +60,7 @@ public sealed class CloudService
     public Task<CloudAccountInfo> Account() => Client().Account();
 
     /// <summary>Jeden lokalen Datensatz als CloudRecord-JSON in eine Datei unter Dokumente; ihr Pfad, sonst null.</summary>
-    public string? BackupForSwitch()
-    {
-        var all = new JsonArray(LocalRecords(-1, seal: false).Select(r => (JsonNode)r.ToJson()).ToArray());
-        string path = Path.Combine(AppPaths.DocumentsDir, $"Lanbelix-Sicherung-{DateTime.Now:yyyyMMdd-HHmmss}.json");
-        try { File.WriteAllText(path, all.ToJsonString()); return path; }
-        catch (Exception e) when (e is IOException or UnauthorizedAccessException) { return null; }
-    }
+    public string? BackupForSwitch() => DataExport.Backup(LocalRecords(-1, seal: false));
 
     // MARK: — Sync
 
