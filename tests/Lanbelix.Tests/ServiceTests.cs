@@ -30,7 +30,7 @@ public class ServiceTests
         await server.PutEvent(cal.Href + uid + ".ics", ICal.Build(new CalEvent { Uid = uid, Summary = "Jour fixe", Start = monday, End = monday.AddHours(1) })
             .Replace("END:VEVENT", "RRULE:FREQ=WEEKLY;COUNT=4\r\nEND:VEVENT"), null);
         await dav.Sync();
-        Assert.Equal(DavSyncState.Ok, dav.Status.State);
+        Assert.True(dav.Status.State == DavSyncState.Ok, dav.Status.Error);
         var series = dav.Occurrences(monday.AddDays(-1), monday.AddDays(40)).Where(e => e.Uid == uid).ToList();
         Assert.Equal(4, series.Count);
 
@@ -45,7 +45,7 @@ public class ServiceTests
         single.Summary = "Zahnarzt, verschoben " + uid;
         dav.SaveEvent(single);
         await dav.Pending;
-        Assert.Equal(DavSyncState.Ok, dav.Status.State);
+        Assert.True(dav.Status.State == DavSyncState.Ok, dav.Status.Error);
 
         var remote = await server.FetchEvents(cal.Href);
         string ics = remote.Single(r => r.Href.Contains(uid)).Ics;
