@@ -14,11 +14,14 @@ namespace WelsaTor.Views;
 /// </summary>
 public static class MarkdownRenderer
 {
-    public static void Render(Panel panel, string markdown, Palette palette, double scale = 1)
+    /// <summary>Zeichnet <paramref name="markdown"/> in das Panel; gibt die Blöcke zurück, einer je Kind.</summary>
+    public static List<MdBlock> Render(Panel panel, string markdown, Palette palette, double scale = 1)
     {
         panel.Children.Clear();
-        foreach (var block in Markdown.Parse(markdown))
+        var blocks = Markdown.Parse(markdown);
+        foreach (var block in blocks)
             panel.Children.Add(Block(block, palette, scale));
+        return blocks;
     }
 
     private static readonly double[] HeadingSizes = [28, 22, 18, 16, 15, 14];

@@ -114,7 +114,7 @@ public partial class NotesView
         if (!PreviewPane.IsVisible) return;
         var note = SelectedNote();
         string body = note?.Body ?? "";
-        MarkdownRenderer.Render(PreviewPanel, body, BuildPalette(), _state.Prefs.PreviewFontSize / 15.0);
+        var blocks = MarkdownRenderer.Render(PreviewPanel, body, BuildPalette(), _state.Prefs.PreviewFontSize / 15.0);
         _previewNoteId = note?.Id ?? "";
         _activeBlock = null;
         var soft = this.Res<IBrush>("B.AccentSoft");
@@ -131,7 +131,6 @@ public partial class NotesView
             return;
         }
         if (!PreviewFollowsCaretNow) { _followedBlock = null; return; }
-        var blocks = Markdown.Parse(body);
         int at = blocks.FindLastIndex(b => b.Line <= _caretLine - 1);
         _followedBlock = at >= 0 ? at : null;
         if (at >= 0 && at < PreviewPanel.Children.Count)

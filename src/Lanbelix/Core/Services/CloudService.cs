@@ -84,9 +84,10 @@ public sealed class CloudService
     private async Task<CloudSyncResult> Exchange(long cursor, List<CloudRecord> outgoing, bool force)
     {
         var result = await Client().Sync(cursor, outgoing);
+        var times = Kinds.ToDictionary(k => k, _db.UpdatedTimes);
         _db.Transaction(() =>
         {
-            foreach (var r in result.Records) Apply(r, force);
+            foreach (var r in result.Records) Apply(r, force, times);
         });
         _db.SetMeta("cloud_cursor", result.Cursor.ToString(CultureInfo.InvariantCulture));
         return result;
@@ -101,7 +102,7 @@ public sealed class CloudService
             if (updated <= since) return;
             list.Add(new CloudRecord(kind, id, updated, false, seal && MasterKey != null ? CloudCrypto.Encrypt(data, MasterKey, kind, id) : data));
         }
-        var times = Kinds.ToDictionary(k => k, _db.UpdatedTimes);
+        var times = new[] { "notebook", "todo", "event" }.ToDictionary(k => k, _db.UpdatedTimes);
         foreach (var nb in _db.Notebooks())
             Add("notebook", nb.Id, times["notebook"][nb.Id], new()
             {
@@ -134,7 +135,7 @@ public sealed class CloudService
         return list;
     }
 
-    private void Apply(CloudRecord r, bool force)
+    private void Apply(CloudRecord r, bool force, Dictionary<string, Dictionary<string, double>> times)
     {
         if (r.Kind == VaultKind)
         {
@@ -143,7 +144,7 @@ public sealed class CloudService
         }
         if (!Kinds.Contains(r.Kind)) return;
         // Eine neuere lokale Fassung gewinnt; sie geht beim nächsten Lauf hinaus.
-        if (!force && _db.UpdatedTimes(r.Kind).TryGetValue(r.Id, out double mine) && mine > r.Updated) return;
+        if (!force && times[r.Kind].TryGetValue(r.Id, out double mine) && mine > r.Updated) return;
         if (r.Deleted) { _db.Remove(r.Kind, r.Id); return; }
         var data = r.Data;
         if (CloudCrypto.IsEncrypted(data))

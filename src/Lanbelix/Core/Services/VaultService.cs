@@ -31,8 +31,10 @@ public sealed class VaultService
     public bool Save(Credential c)
     {
         if (_cloud.MasterKey is not { } key) return false;
-        var old = Credentials().FirstOrDefault(x => x.Id == c.Id);
-        if (old != null && old.Password != c.Password) c.PasswordChanged = Database.Now;
+        var stored = _db.CredentialBlobs().FirstOrDefault(b => b.Id == c.Id);
+        if (stored.Blob is { } blob && VaultCrypto.Open(blob, key, c.Id) is { } old
+            && CloudRecord.AsString(old.GetValueOrDefault("password")) != c.Password)
+            c.PasswordChanged = Database.Now;
         c.Updated = Database.Now;
         _db.UpsertCredentialBlob(c.Id, VaultCrypto.Seal(c.ToDict()!, key, c.Id), c.Updated);
         return true;
