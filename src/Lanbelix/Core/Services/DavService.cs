@@ -123,9 +123,9 @@ public sealed class DavService
     {
         foreach (var cal in Calendars)
         {
+            var client = Client(cal.AccountId);
             foreach (var e in _db.CalEvents(cal.Id).Where(e => e.Dirty))
             {
-                var client = Client(cal.AccountId);
                 if (e.Deleted)
                 {
                     if (e.Etag.Length > 0) await client.DeleteEvent(e.Href, e.Etag);
