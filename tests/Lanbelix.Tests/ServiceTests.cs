@@ -70,15 +70,25 @@ public class ServiceTests
         SeedData.Seed(first);
         var one = new CloudService(first);
         await one.Connect("lea@example.org", "langes-passwort", register: true, confirmSwitch: false, url);
+        // A workspace signed in before E2EE exists learns of the vault only from the server.
+        using var laterDb = NewDb();
+        var later = new CloudService(laterDb);
+        await later.Connect("lea@example.org", "langes-passwort", false, false, url);
         string recovery = await one.SetupE2EE("tresor-passwort");
         var vault = new VaultService(first, one);
         Assert.True(vault.Save(new Credential { Title = "Bank", Username = "lea", Password = "pin-1234", Folder = "Finanzen" }));
         var note = first.Notes()[0];
         note.Body = "# Geheim\n\nnur für Lea";
+        note.Tags = ["geheim", "bank"];
         // An edit moves the time forward, as the program does; the seed may stand later today.
         note.Updated = Math.Max(Database.Now, note.Updated + 0.001);
         first.UpsertNote(note, 0);
         await one.Sync();
+        var laterNote = laterDb.Notes()[0];
+        laterNote.Updated = Math.Max(Database.Now, laterNote.Updated) + 1;
+        laterDb.UpsertNote(laterNote, 0);
+        await later.Sync();
+        Assert.True(later.Locked);
 
         // The server holds no plain text.
         var peek = new CloudClient(url, (await new CloudClient(url).Login("lea@example.org", "langes-passwort", "peek")).Token);
@@ -96,16 +106,14 @@ public class ServiceTests
             Assert.False(await two.UnlockE2EE("falsch"));
             Assert.True(await unlock(two));
             Assert.Equal("# Geheim\n\nnur für Lea", second.Notes().Single(n => n.Id == note.Id).Body);
+            Assert.Equal(note.Tags, second.Notes().Single(n => n.Id == note.Id).Tags);
             Assert.Equal("pin-1234", new VaultService(second, two).Credentials().Single().Password);
             Assert.Equal(("Finanzen", 1), new VaultService(second, two).Folders().Single());
         }
 
         Assert.True(await one.ChangeE2EEPassphrase("neues-passwort"));
-        using var third = NewDb();
-        var three = new CloudService(third);
-        await three.Connect("lea@example.org", "langes-passwort", false, false, url);
-        Assert.False(await three.UnlockE2EE("tresor-passwort"));
-        Assert.True(await three.UnlockE2EE("neues-passwort"));
+        Assert.False(await later.UnlockE2EE("tresor-passwort"));
+        Assert.True(await later.UnlockE2EE("neues-passwort"));
     }
 
     [Fact]

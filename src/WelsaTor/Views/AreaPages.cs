@@ -129,11 +129,11 @@ public sealed class VaultPage : AreaPage
     protected override void Build()
     {
         bool locked = State.Vault.IsLocked;
-        var newButton = Ui.PrimaryButton(Tr.L("Neuer Eintrag", "New entry"), () => _ = Edit(new Credential(), true));
-        newButton.IsEnabled = !locked;
-        Body.Children.Add(Buttons(newButton,
+        var buttons = Buttons(Ui.PrimaryButton(Tr.L("Neuer Eintrag", "New entry"), () => _ = Edit(new Credential(), true)),
             Ui.GhostButton(Tr.L("CSV importieren …", "Import CSV …"), () => _ = PickImport()),
-            Ui.GhostButton(Tr.L("JSON exportieren …", "Export JSON …"), () => _ = PickExport())));
+            Ui.GhostButton(Tr.L("JSON exportieren …", "Export JSON …"), () => _ = PickExport()));
+        buttons.IsEnabled = !locked;
+        Body.Children.Add(buttons);
         Body.Children.Add(Status);
         if (locked)
         {

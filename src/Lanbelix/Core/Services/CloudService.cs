@@ -76,9 +76,12 @@ public sealed class CloudService
         if (cursor < 0) cursor = (await Exchange(0, [], force: true)).Cursor;
         double startedAt = Database.Now;
         double pushedAt = double.Parse(_db.Meta("cloud_pushed_at") ?? "-1", CultureInfo.InvariantCulture);
-        var result = await Exchange(cursor, Locked ? [] : LocalRecords(pushedAt, seal: true), force: false);
+        var outgoing = Locked ? [] : LocalRecords(pushedAt, seal: true);
+        // Ist hier noch kein Tresor bekannt, wird erst gezogen: hat das Konto inzwischen E2EE, geht nichts im Klartext hinaus.
+        var pulled = E2EEEnabled ? null : await Exchange(cursor, [], force: false);
+        var result = await Exchange(pulled?.Cursor ?? cursor, Locked ? [] : outgoing, force: false);
         if (!Locked) _db.SetMeta("cloud_pushed_at", startedAt.ToString("R", CultureInfo.InvariantCulture));
-        return result;
+        return pulled == null ? result : result with { Records = [.. pulled.Records, .. result.Records] };
     }
 
     private async Task<CloudSyncResult> Exchange(long cursor, List<CloudRecord> outgoing, bool force)
@@ -222,11 +225,12 @@ public sealed class CloudService
 
     private async Task<bool> Unlock(Func<CloudCrypto.Vault, byte[]?> open)
     {
-        if (StoredVault == null) await Sync();
+        // Angemeldet gilt der aktuelle Tresor des Kontos, etwa nach einer Passphrase-Änderung anderswo.
+        await Sync();
         if (StoredVault is not { } vault || open(vault) is not { } mk) return false;
         MasterKey = mk;
         // Was gesperrt übersprungen wurde, jetzt noch einmal ziehen.
-        if (SignedIn) await Exchange(0, [], force: true);
+        if (SignedIn) await Exchange(0, [], force: false);
         await Sync();
         return true;
     }

@@ -327,6 +327,7 @@ public static class CloudCrypto
                 long l => JsonValue.Create(l),
                 bool b => JsonValue.Create(b),
                 double d => JsonValue.Create(d),
+                IEnumerable<string> list => new JsonArray(list.Select(x => (JsonNode?)JsonValue.Create(x)).ToArray()),
                 JsonNode n => n.DeepClone(),
                 JsonElement e => JsonNode.Parse(e.GetRawText()),
                 _ => JsonValue.Create(Convert.ToString(value, System.Globalization.CultureInfo.InvariantCulture)),
