@@ -102,6 +102,7 @@ public sealed class MainWindow : Window
             case "View": ShowArea(); break;
             case "Notes": NotesView.RefreshAll(); NotesView.LoadSelection(); break;
             case "FocusMode": NotesView.ApplyFocusMode(); break;
+            case "Theme": NotesView.ApplyTheme(); break;
             case "AnthropicKey": NotesView.RefreshAll(); break;
             case "Language":
                 _views.Clear();

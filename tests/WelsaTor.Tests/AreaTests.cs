@@ -22,11 +22,23 @@ public class AreaTests
     public void SettingsApplyAppearanceLanguageAndTheAiKey()
     {
         var h = new Harness();
+        double NotebookRowHeight() => h.Find<ItemsControl>("NotebookList").ContainerFromIndex(0)!.Bounds.Height;
+        double comfortable = NotebookRowHeight();
         h.Key(Key.OemComma, RawInputModifiers.Control);
         var page = h.Area<SettingsPage>();
-        h.Press(page.GetVisualDescendants().OfType<TextBlock>().First(t => t.Text == "Dark"));
+        foreach (var choice in new[] { "Dark", "Compact", "Block caret" })
+            h.Press(page.GetVisualDescendants().OfType<TextBlock>().First(t => t.Text == choice));
         Assert.Equal(Appearance.Dark, h.State.Appearance);
         Assert.Equal(h.State.Theme.Canvas, ((SolidColorBrush)h.Window.Background!).Color);
+        // The open Notes area follows at once: light editor text, tighter rows, only the drawn block caret, also in terminal mode.
+        h.Key(Key.D1, RawInputModifiers.Control);
+        var body = h.Find<TextBox>("BodyBox");
+        Assert.Equal(h.State.Theme.Text, ((SolidColorBrush)body.Foreground!).Color);
+        Assert.True(NotebookRowHeight() < comfortable);
+        h.Press(h.Find<Border>("TerminalToggle"));
+        Assert.True(h.State.Prefs.TerminalMode);
+        Assert.Same(Brushes.Transparent, body.CaretBrush);
+        h.Key(Key.OemComma, RawInputModifiers.Control);
         h.Press(page.GetVisualDescendants().OfType<TextBlock>().First(t => t.Text == "Nord"));
         Assert.True(h.State.Theme.IsNord);
 
@@ -82,7 +94,8 @@ public class AreaTests
         h.Key(Key.D5, RawInputModifiers.Control);
         var page = h.Area<VaultPage>();
         Assert.Contains(Texts(page), t => t?.StartsWith("The vault is locked") == true);
-        Assert.False(page.GetVisualDescendants().OfType<Button>().First(b => b.Content as string == "New entry").IsEnabled);
+        // Locked, neither a new entry nor import or export is offered.
+        Assert.DoesNotContain(page.GetVisualDescendants().OfType<Button>(), b => b.IsEffectivelyEnabled);
 
         h.State.Cloud.SetupE2EE("tresor-passwort").GetAwaiter().GetResult();
         page.Rebuild();

@@ -38,9 +38,11 @@ public abstract class AreaPage : UserControl
 
     protected static Control Buttons(params Control[] buttons) => Ui.Stack(8, Orientation.Horizontal, buttons);
 
-    protected static Border ListRow(Control content, Action? open)
+    /// <summary>Eine Listenzeile; Höhe und Abstand folgen der Dichte.</summary>
+    protected Border ListRow(Control content, Action? open, double padV = 3)
     {
-        var row = new Border { Child = content, Padding = new Thickness(12, 9), CornerRadius = new CornerRadius(9) };
+        content.VerticalAlignment = VerticalAlignment.Center;
+        var row = new Border { Child = content, MinHeight = State.Theme.RowHeight, Padding = new Thickness(12, padV), CornerRadius = new CornerRadius(9) };
         Ui.Hoverable(row, "Transparent", "B.Surface2");
         if (open != null) Ui.OnClick(row, open);
         return row;
@@ -76,6 +78,10 @@ public sealed class SettingsPage : AreaPage
             State.Accent, v => { State.Accent = v; Rebuild(); }));
         Body.Children.Add(Ui.Segmented([(Density.Komfortabel, Localized.Of(Density.Komfortabel)), (Density.Kompakt, Localized.Of(Density.Kompakt))],
             State.Density, v => { State.Density = v; Rebuild(); }));
+        Body.Children.Add(Ui.Segmented([(CaretShape.Line, Tr.L("Strich-Cursor", "Line caret")), (CaretShape.Block, Tr.L("Block-Cursor", "Block caret"))],
+            Raw.ToCaretShape(State.Prefs.CaretShape), v => { State.Prefs.CaretShape = Raw.Of(v); State.SavePrefs(); State.ApplyTheme(); Rebuild(); }));
+        Body.Children.Add(Ui.Segmented([(CaretColorMode.HighContrast, Tr.L("Hoher Kontrast", "High contrast")), (CaretColorMode.Accent, Tr.L("Akzentfarbe", "Accent colour"))],
+            Raw.ToCaretColorMode(State.Prefs.CaretColorMode), v => { State.Prefs.CaretColorMode = Raw.Of(v); State.SavePrefs(); State.ApplyTheme(); Rebuild(); }));
         Body.Children.Add(Ui.SectionLabel(Tr.L("Sprache", "Language")));
         Body.Children.Add(Ui.Segmented([(AppLanguage.System, "System"), (AppLanguage.De, "Deutsch"), (AppLanguage.En, "English")],
             State.Language, v => State.Language = v));
@@ -256,7 +262,7 @@ public sealed class TasksPage : AreaPage
                 Control box = t.Done ? Ui.Icon("checkmark.square.fill", 13, "B.Success")
                     : new Border { Width = 14, Height = 14, CornerRadius = new CornerRadius(3), BorderThickness = new Thickness(1.5), [!Border.BorderBrushProperty] = Ui.Res("B.TextMute") };
                 Body.Children.Add(ListRow(Ui.Row("Auto,12,*,Auto,Auto", box,
-                    new Panel(), text, Ui.Dot(new SolidColorBrush(State.Theme.PriorityColor(t.Prio)), 8, false), Ui.Mono("  " + t.LocalizedDue())), null));
+                    new Panel(), text, Ui.Dot(new SolidColorBrush(State.Theme.PriorityColor(t.Prio)), 8, false), Ui.Mono("  " + t.LocalizedDue())), null, State.Theme.TodoPadV - 6));
             }
         }
     }

@@ -31,17 +31,18 @@ public partial class NotesView
     public void ApplyTerminalMode()
     {
         bool terminal = _state.Prefs.TerminalMode;
+        ApplyCaretSettings();
         if (terminal)
         {
             SourcePane.Background = TerminalBg;
             BodyBox.Foreground = TerminalText;
-            BodyBox.CaretBrush = TerminalText;
+            // A drawn block stays the only caret; the line caret takes the terminal colour.
+            if (BodyBox.CaretBrush != Brushes.Transparent) BodyBox.CaretBrush = TerminalText;
         }
         else
         {
             SourcePane.Background = null; // back to theme representation tokens
             BodyBox.Foreground = new SolidColorBrush(EditorTextColor());
-            ApplyCaretSettings();
         }
         // Medium weight applies only to the light classic editor. The terminal look and dark
         // appearance use normal weight.

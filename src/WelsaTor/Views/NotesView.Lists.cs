@@ -44,7 +44,7 @@ public partial class NotesView
         var line = Ui.Row("Auto,*,Auto", NotebookAvatarView.Build(_state, notebook, 18, row.Color), Ui.Label(row.Name, 14, row.IsSelected),
             Ui.Mono(row.Count.ToString(), 11.5, "B.TextMute"));
         line.ColumnSpacing = 10;
-        var host = new Border { Child = line, Padding = new Thickness(10, 7), CornerRadius = new CornerRadius(8) };
+        var host = new Border { Child = line, Padding = new Thickness(10, _state.Theme.NavItemPadV - 3), CornerRadius = new CornerRadius(8) };
         if (row.IsSelected) host[!Border.BackgroundProperty] = Ui.Res("B.Surface2");
         else Ui.Hoverable(host, "Transparent", "B.Surface2");
         host.PointerPressed += (_, e) =>
@@ -56,6 +56,15 @@ public partial class NotesView
             LoadSelection();
         };
         return host;
+    }
+
+    /// <summary>Erscheinungsbild, Farbe, Dichte oder Cursor sind geändert: Editor, Zeilen und Vorschau folgen sofort.</summary>
+    public void ApplyTheme()
+    {
+        ApplyTerminalMode();
+        _rowsSignature = "";
+        RefreshAll();
+        RenderPreview();
     }
 
     /// <summary>Die Notizen des gewählten Notizbuchs in der Sortierung der Prefs.</summary>

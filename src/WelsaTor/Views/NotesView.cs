@@ -106,7 +106,7 @@ public partial class NotesView : UserControl
 
         StackPanel content = new StackPanel
         {
-            Margin = new Thickness(14.0, 13.0, 14.0, 13.0),
+            Margin = new Thickness(14.0, _state.Theme.NavItemPadV + 3, 14.0, _state.Theme.NavItemPadV + 3),
             Spacing = 5.0
         };
         layers.Children.Add(content);
