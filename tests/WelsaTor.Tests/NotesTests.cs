@@ -7,6 +7,7 @@ using Avalonia.Interactivity;
 using Avalonia.Media;
 using Avalonia.VisualTree;
 using Lanbelix.Core.Model;
+using Lanbelix.Core.Store;
 using WelsaTor.Views;
 using WelsaTor.Views.Sheets;
 using Xunit;
@@ -57,18 +58,16 @@ public class NotesTests
     public void SortOrderAndManualDragOrder()
     {
         var h = new Harness();
-        h.State.Prefs.NotesSort = nameof(NoteSort.Title);
-        h.State.Prefs.NotesSortAscending = true;
-        h.Notes.RefreshAll();
-        Harness.Settle();
+        void Sort(string entry) { h.Press(h.Find<Border>("SortButton")); h.Menu(entry); }
+        Sort("Name");
+        Sort("A → Z");
         Assert.Equal(new[] { "Design-Kritik – 08. Juli", "Roadmap – Q3", "Wochennotiz – KW 28" }, h.Rows.Select(r => r.Title));
         // Outside the manual order a drop changes nothing.
         DropOn(h, "wochennotiz-kw-28", "Design-Kritik – 08. Juli", above: true);
         Assert.Equal("Design-Kritik – 08. Juli", h.Rows.First().Title);
 
-        h.State.Prefs.NotesSort = nameof(NoteSort.Manual);
-        h.Notes.RefreshAll();
-        Harness.Settle();
+        Sort("Manual (drag)");
+        Assert.Equal(nameof(NoteSort.Manual), Prefs.Load().NotesSort);
         DropOn(h, "design-kritik-08-juli", "Wochennotiz – KW 28", above: true);
         Assert.Equal(new[] { "Design-Kritik – 08. Juli", "Wochennotiz – KW 28", "Roadmap – Q3" }, h.Rows.Select(r => r.Title));
         DropOn(h, "design-kritik-08-juli", "Roadmap – Q3", above: false);

@@ -167,6 +167,30 @@ public partial class NotesView
         menu.Open((Control)sender!);
     }
 
+    /// <summary>Das Sortierung-Menü der Notizliste: die Felder, darunter die Richtung (Manuell hat keine).</summary>
+    private void OnSortPressed(object? sender, PointerPressedEventArgs e)
+    {
+        var current = Enum.TryParse(_state.Prefs.NotesSort, out NoteSort s) ? s : NoteSort.Updated;
+        void Choose(NoteSort sort, bool ascending)
+        {
+            _state.Prefs.NotesSort = sort.ToString();
+            _state.Prefs.NotesSortAscending = ascending;
+            _state.SavePrefs();
+            RefreshAll();
+        }
+        var entries = Enum.GetValues<NoteSort>().Select(sort => new MenuEntry
+        {
+            Title = sort.Label(), Icon = sort == current ? "checkmark" : null, Action = () => Choose(sort, _state.Prefs.NotesSortAscending),
+        }).ToList();
+        if (current != NoteSort.Manual)
+        {
+            entries.Add(MenuEntry.Separator());
+            foreach (bool ascending in new[] { false, true })
+                entries.Add(new() { Title = current.DirectionLabel(ascending), Icon = ascending == _state.Prefs.NotesSortAscending ? "checkmark" : null, Action = () => Choose(current, ascending) });
+        }
+        ThemedMenu.Menu(_state.Theme, entries).Open(SortButton);
+    }
+
     private async void OpenPrint(Note note)
     {
         if (TopLevel.GetTopLevel(this) is Window w) await PrintSheet.Open(w, _state, note, BuildPalette());

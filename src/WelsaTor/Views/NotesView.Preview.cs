@@ -76,6 +76,7 @@ public partial class NotesView
             SetGlyphContent(button, glyph, 15 * Icons.SizeFactor);
         AddNotebookGlyph.Text = Icons.Sf("plus");
         NewNoteGlyph.Text = Icons.Sf("pencil");
+        SortGlyph.Text = Icons.Sf("chevron.up.chevron.down");
         TerminalGlyph.Text = Icons.Terminal;
     }
 
