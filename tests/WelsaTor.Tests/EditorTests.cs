@@ -66,9 +66,9 @@ public class EditorTests
         h.Key(Key.F, RawInputModifiers.Control);
         Assert.True(h.Find<Border>("FindBar").IsVisible);
         var box = h.Find<TextBox>("FindBox");
-        box.Text = "sync";
-        Harness.Settle();
+        // Typed letter by letter, the query keeps the first match after where the search began.
         var status = h.Find<TextBlock>("FindStatus");
+        foreach (char letter in "sync") { box.Text += letter; Harness.Settle(); Assert.StartsWith("1/", status.Text); }
         Assert.Equal("1/2", status.Text);
         Assert.Equal("Sync", Body(h).SelectedText);
         h.Key(Key.Enter);
@@ -95,8 +95,12 @@ public class EditorTests
         h.Key(Key.F, RawInputModifiers.Control);
         Assert.True(h.Find<Border>("PvFindBar").IsVisible);
         Assert.False(h.Find<Border>("FindBar").IsVisible);
-        h.Find<TextBox>("PvFindBox").Text = "editor";
+        var query = h.Find<TextBox>("PvFindBox");
+        query.Text = "editor";
         Harness.Settle();
+        query.Focus();
+        h.Key(Key.A, RawInputModifiers.Control);
+        Assert.Equal("editor", query.SelectedText);
         // The intro paragraph, the table row "Editor-Prototyp" is in another note: one paragraph here.
         Assert.Equal("1/1", h.Find<TextBlock>("PvFindStatus").Text);
         var marked = (SelectableTextBlock)h.Find<StackPanel>("PreviewPanel").Children[1];
@@ -148,6 +152,10 @@ public class EditorTests
         Harness.Click(h.Find<Button>("BtnHeading"));
         h.Menu("Heading 2");
         Assert.Equal("Titel\n## Heading", body.Text);
+        Select(body, 0, 5);
+        Harness.Click(h.Find<Button>("BtnHeading"));
+        h.Menu("Heading 1");
+        Assert.Equal("# Titel\n## Heading", body.Text);
 
         Select(body, body.Text.Length, body.Text.Length);
         Harness.Click(h.Find<Button>("BtnLink"));
@@ -155,7 +163,7 @@ public class EditorTests
         Harness.Field(link, "https://…").Text = "example.org";
         Harness.Field(link, "Link text").Text = "Beispiel";
         Harness.Click(Harness.Button(link, "Insert"));
-        Assert.Equal("Titel\n## Heading[Beispiel](https://example.org)", body.Text);
+        Assert.Equal("# Titel\n## Heading[Beispiel](https://example.org)", body.Text);
 
         Harness.Click(h.Find<Button>("BtnList"));
         var list = h.Sheet<ListSheet>();

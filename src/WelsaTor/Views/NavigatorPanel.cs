@@ -65,6 +65,8 @@ public sealed class NavigatorPanel : UserControl
         Content = bounds;
 
         ApplyOffset();
+        // Clamp needs the laid-out size, so the saved offset is applied again once it is known.
+        SizeChanged += (_, _) => ApplyOffset();
     }
 
     private Control BuildHead()

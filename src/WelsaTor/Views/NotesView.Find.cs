@@ -99,9 +99,10 @@ public partial class NotesView
                     _findMatches.Add(hit);
                     from = hit + query.Length;
                 }
-                int caret = BodyBox.CaretIndex;
-                // If no match lies at or after the caret, FindIndex returns -1 and the index stays
-                // 0, so the search wraps to the first match.
+                // The search begins at the selection's start: the match selected for the shorter
+                // query is kept while the query grows. If no match lies at or after it, FindIndex
+                // returns -1 and the index stays 0, so the search wraps to the first match.
+                int caret = Math.Min(BodyBox.SelectionStart, BodyBox.SelectionEnd);
                 int at = _findMatches.FindIndex(i => i >= caret);
                 if (at > 0) _findIndex = at;
             }

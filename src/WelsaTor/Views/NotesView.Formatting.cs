@@ -224,12 +224,14 @@ public partial class NotesView
     private void OnFmtHeading(object? sender, RoutedEventArgs e)
     {
         var flyout = new MenuFlyout();
+        // The open menu takes focus and the editor drops its selection, so it is put back first.
+        var (selStart, selEnd) = (BodyBox.SelectionStart, BodyBox.SelectionEnd);
         for (int level = 1; level <= 3; level++)
         {
             // This relies on Heading1 to Heading3 being consecutive enum values.
             MarkdownFormat fmt = MarkdownFormat.Heading1 + level - 1;
             var item = new MenuItem { Header = $"{new string('#', level)}  {Tr.L("Überschrift", "Heading")} {level}" };
-            item.Click += (_, _) => InsertMarkdown(fmt);
+            item.Click += (_, _) => { (BodyBox.SelectionStart, BodyBox.SelectionEnd) = (selStart, selEnd); InsertMarkdown(fmt); };
             flyout.Items.Add(item);
         }
         flyout.ShowAt(BtnHeading);

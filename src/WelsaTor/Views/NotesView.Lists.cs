@@ -203,6 +203,7 @@ public partial class NotesView
         SidebarColumn.IsVisible = NotesColumn.IsVisible = !focus;
         NotesRoot.ColumnDefinitions[0].Width = new GridLength(focus ? 0 : 210);
         NotesRoot.ColumnDefinitions[1].Width = new GridLength(focus ? 0 : _state.Settings.NoteListWidth ?? ListDefaultWidth);
+        NotesRoot.ColumnDefinitions[1].MinWidth = focus ? 0 : ListMinWidth;
         if (_listSplitter != null) _listSplitter.IsVisible = !focus;
         BtnFocusMode.Classes.Set("active", focus);
     }

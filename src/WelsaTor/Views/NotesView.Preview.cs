@@ -127,7 +127,7 @@ public partial class NotesView
             {
                 _activeBlock = PreviewPanel.Children[_findMatches[_findIndex]];
                 Highlight(_activeBlock, this.Res<IBrush>("B.CautionSoft"));
-                _activeBlock.BringIntoView();
+                Dispatcher.UIThread.Post(() => _activeBlock?.BringIntoView(), DispatcherPriority.Background);
             }
             return;
         }

@@ -200,8 +200,8 @@ public partial class NotesView : UserControl
         // visible, so Escape elsewhere keeps its normal meaning.
         if (e.Key == Key.F3 && _findVisible) { FindStep(e.KeyModifiers.HasFlag(KeyModifiers.Shift) ? -1 : 1); e.Handled = true; return; }
         if (e.Key == Key.Escape && _findVisible) { CloseFindBar(); e.Handled = true; return; }
-        // Vorschau: Strg+A markiert alles, Strg+C kopiert.
-        if (cmd && (e.Key is Key.A or Key.C) && PreviewHasFocus())
+        // Vorschau: Strg+A markiert alles, Strg+C kopiert; im Suchfeld der Vorschau gelten sie dem Feld.
+        if (cmd && (e.Key is Key.A or Key.C) && PreviewHasFocus() && !PvFindBox.IsFocused)
         {
             if (e.Key == Key.A) SelectWholePreview();
             else _ = CopyPreviewAsync();
