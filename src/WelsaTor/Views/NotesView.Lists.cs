@@ -74,7 +74,7 @@ public partial class NotesView
             && (_search.Length == 0 || n.Title.Contains(_search, StringComparison.CurrentCultureIgnoreCase)
                 || n.Body.Contains(_search, StringComparison.CurrentCultureIgnoreCase)));
         bool up = _state.Prefs.NotesSortAscending;
-        return (Enum.TryParse(_state.Prefs.NotesSort, out NoteSort sort) ? sort : NoteSort.Updated) switch
+        return CurrentSort switch
         {
             NoteSort.Title => (up ? notes.OrderBy(n => n.Title, StringComparer.CurrentCultureIgnoreCase)
                                   : notes.OrderByDescending(n => n.Title, StringComparer.CurrentCultureIgnoreCase)).ToList(),
@@ -83,6 +83,9 @@ public partial class NotesView
             _ => (up ? notes.OrderBy(n => n.Updated) : notes.OrderByDescending(n => n.Updated)).ToList(),
         };
     }
+
+    /// <summary>Die Sortierung aus den Prefs; unbekannt gilt das Änderungsdatum.</summary>
+    private NoteSort CurrentSort => Enum.TryParse(_state.Prefs.NotesSort, out NoteSort sort) ? sort : NoteSort.Updated;
 
     private Note? SelectedNote() => _state.Notes.FirstOrDefault(n => n.Id == _state.SelectedNoteId);
 
@@ -170,7 +173,7 @@ public partial class NotesView
     /// <summary>Das Sortierung-Menü der Notizliste: die Felder, darunter die Richtung (Manuell hat keine).</summary>
     private void OnSortPressed(object? sender, PointerPressedEventArgs e)
     {
-        var current = Enum.TryParse(_state.Prefs.NotesSort, out NoteSort s) ? s : NoteSort.Updated;
+        var current = CurrentSort;
         void Choose(NoteSort sort, bool ascending)
         {
             _state.Prefs.NotesSort = sort.ToString();
