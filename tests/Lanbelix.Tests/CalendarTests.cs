@@ -30,8 +30,11 @@ public class CalendarTests
 
         var edited = From(ev, Ics);
         edited.Summary = "Standup neu";
+        edited.Location = "Raum 3";
         string patched = ICal.Patch(Ics, edited);
         Assert.Contains("SUMMARY:Standup neu", patched);
+        Assert.Contains("LOCATION:Raum 3", patched);
+        Assert.DoesNotContain("\r\n\r\n", patched);
         Assert.Contains("X-FREMD:bleibt", patched);
         Assert.Contains("DESCRIPTION:Erinnerung", patched);
         Assert.Contains("X-WR-CALNAME:Team", patched);
@@ -80,6 +83,9 @@ public class CalendarTests
 
         var weekly = Recurrence.Occurrences(Rule("FREQ=WEEKLY;BYDAY=MO,FR;COUNT=4"), window.Item1, window.Item2);
         Assert.Equal(new[] { 5, 9, 12, 16 }, weekly.Select(d => d.Day));
+
+        var weekdays = Recurrence.Occurrences(Rule("FREQ=DAILY;BYDAY=MO,TU,WE,TH,FR;COUNT=6"), window.Item1, window.Item2);
+        Assert.Equal(new[] { 5, 6, 7, 8, 9, 12 }, weekdays.Select(d => d.Day));
 
         var until = Recurrence.Occurrences(Rule("FREQ=DAILY;UNTIL=20260108T235959Z"), window.Item1, window.Item2);
         Assert.Equal(4, until.Count);

@@ -171,7 +171,7 @@ public static class ICal
     public static string FormatDate(DateTime date) => date.ToString("yyyyMMdd", CultureInfo.InvariantCulture);
     public static string FormatLocal(DateTime date, TimeZoneInfo tz) => TimeZoneInfo.ConvertTimeFromUtc(date.Kind == DateTimeKind.Utc ? date : date.ToUniversalTime(), tz).ToString("yyyyMMdd'T'HHmmss", CultureInfo.InvariantCulture);
 
-    /// <summary>Top-level lines, components (nested ones such as VALARM stay inside their parent - depth is counted so their END does not close it), and the END:VCALENDAR lines.</summary>
+    /// <summary>Top-level lines (blank ones dropped), components (nested ones such as VALARM stay inside their parent - depth is counted so their END does not close it), and the END:VCALENDAR lines.</summary>
     public static (List<string> head, List<Component> comps, List<string> tail) SplitComponents(string ics)
     {
         var head = new List<string>();
@@ -194,7 +194,7 @@ public static class ICal
                     depth = 0;
                 }
                 else if (u.StartsWith("END:VCALENDAR")) tail.Add(line);
-                else head.Add(line);
+                else if (line.Length > 0) head.Add(line);
             }
             else
             {
@@ -409,7 +409,7 @@ public static class ICal
             {
                 // These are appended only if the master lacked them. DTEND comes back even when a
                 // DURATION was dropped, so the event keeps an end.
-                foreach (string nm in new[] { "DTEND", "SUMMARY", "LAST-MODIFIED" })
+                foreach (string nm in new[] { "DTEND", "SUMMARY", "LOCATION", "DESCRIPTION", "LAST-MODIFIED" })
                     if (!handled.Contains(nm) && Replacement(nm, e, tzid) is { Length: > 0 } extra) @out.Add(extra);
                 // A missing SEQUENCE starts at 1, and an unreadable one counts as 0, so it becomes
                 // 1.

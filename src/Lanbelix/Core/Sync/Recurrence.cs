@@ -153,6 +153,9 @@ public static class Recurrence
                 }
                 return days;
             }
+            case "DAILY" when rule.ByDay.Count > 0:
+                // BYDAY limits a daily series to the listed weekdays.
+                return rule.ByDay.Any(t => Weekday(t) == (int)periodStart.DayOfWeek) ? [periodStart] : [];
             case "MONTHLY":
                 if (rule.ByMonthDay.Count > 0)
                     return [.. rule.ByMonthDay.Select(d => SetDayOfMonth(d, periodStart))
