@@ -53,17 +53,19 @@ public static class SingleInstance
     /// an <paramref name="onFiles"/>.</summary>
     public static void Listen(Action<List<string>> onFiles)
     {
+        Socket? socket = null;
         try
         {
             // Bind fails while the socket file exists, so the file is removed first.
             try { File.Delete(SocketPath); } catch (IOException) { } // evtl. verwaiste Datei
-            var socket = new Socket(AddressFamily.Unix, SocketType.Stream, ProtocolType.Unspecified);
+            socket = new Socket(AddressFamily.Unix, SocketType.Stream, ProtocolType.Unspecified);
             socket.Bind(new UnixDomainSocketEndPoint(SocketPath));
             socket.Listen(4);
             _listener = socket;
         }
         catch (Exception ex) when (ex is SocketException or IOException or PlatformNotSupportedException)
         {
+            socket?.Dispose();
             return; // Einzelinstanz dann nicht erzwingbar — kein CLI-Handoff
         }
         new Thread(() =>

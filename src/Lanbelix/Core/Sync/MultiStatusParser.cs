@@ -121,7 +121,7 @@ public static class MultiStatusParser
                                 if (comp?.ToUpperInvariant() == "VEVENT") current.SupportsVEvent = true;
                             }
                         }
-                        else if (Inside("privilege") && ns == DavNs)
+                        else if (name != "privilege" && Inside("privilege") && ns == DavNs)
                         {
                             // Any DAV element inside privilege is recorded by name, so nested
                             // privileges such as read and write each add an entry.
