@@ -370,8 +370,6 @@ public sealed class AppTheme
 
         // Schriften: gebündelte Mono-Schrift für Code-Stellen und die Symbolschrift.
         app.Resources["F.Mono"] = new FontFamily("avares://WelsaTor/Assets/Fonts#JetBrains Mono");
-        // This family name differs from the "Material Symbols" named in Icons; the codepoints
-        // render only if it matches the bundled font.
-        app.Resources["F.Icons"] = new FontFamily("avares://WelsaTor/Assets/Fonts#Material Icons");
+        app.Resources["F.Icons"] = new FontFamily("avares://WelsaTor/Assets/Fonts#Material Symbols Outlined");
     }
 }
