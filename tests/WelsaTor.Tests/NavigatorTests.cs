@@ -29,10 +29,16 @@ public class NavigatorTests
         h.Window.MouseUp(from + new Vector(-120, 40), MouseButton.Left);
         Harness.Settle();
         Assert.Equal((-120, 40), (h.State.Prefs.NavigatorOffsetX, h.State.Prefs.NavigatorOffsetY));
+        var placed = head.TranslatePoint(new Point(2, 2), h.Window);
 
         h.Press(panel.GetVisualDescendants().OfType<TextBlock>().First(t => t.Text == "Tasks"));
         Assert.Equal(AppViewKind.Tasks, h.State.View);
         Assert.False(panel.IsVisible);
+        // A new panel opens where the card was left.
+        h.Press(h.Find<Border>("NavigatorButton"));
+        var reopened = h.Window.Navigator!.GetVisualDescendants().OfType<TextBlock>().First(t => t.Text == "AREAS");
+        Assert.Equal(placed, reopened.TranslatePoint(new Point(2, 2), h.Window));
+        h.Press(h.Find<Border>("NavigatorButton"));
 
         h.Key(Key.D1, RawInputModifiers.Control);
         Assert.Equal(AppViewKind.Notes, h.State.View);

@@ -134,14 +134,13 @@ public partial class NotesView : UserControl
         if (TopLevel.GetTopLevel(this)?.Clipboard is { } clipboard)
             await clipboard.SetTextAsync(span);
         // Cutting only removes text when the editor is writable; in a read-only editor the
-        // selection is still copied. The text is read again here because the clipboard await may
-        // have let the body change.
-        if (cut && !BodyBox.IsReadOnly)
+        // selection is still copied. If the clipboard await let the body change, the span is
+        // left where it is, since start and end belong to the old text.
+        if (cut && !BodyBox.IsReadOnly && (BodyBox.Text ?? "") == body)
         {
-            string current = BodyBox.Text ?? "";
             // The caret collapses to where the removed span began, e.g. cutting 4..9 from
             // "abcdefghij" leaves "abcdj" with the caret at 4.
-            SetBody(current[..start] + current[end..], start, start);
+            SetBody(body[..start] + body[end..], start, start);
         }
     }
 

@@ -175,14 +175,14 @@ public sealed class E2EESetupSheet : Sheet
         // Without a clipboard the click does nothing, and the label does not change.
         if (clipboard is null) return;
         await clipboard.SetTextAsync(key);
-        // Captures the label that is current when the copy finishes, so it can be restored after
-        // the 1.8-second "Copied!" feedback.
-        string original = button.Content as string ?? "";
+        // The label from before the first copy is kept in Tag, so a second click during the
+        // 1.8-second "Copied!" feedback still restores it.
+        button.Tag ??= button.Content;
         button.Content = Tr.L("Kopiert!", "Copied!");
         await Task.Delay(1800);
         // Posting to the UI thread guarantees the label change happens on the dispatcher,
         // whichever thread the continuation after the delay runs on.
-        Avalonia.Threading.Dispatcher.UIThread.Post(() => button.Content = original);
+        Avalonia.Threading.Dispatcher.UIThread.Post(() => button.Content = button.Tag);
     }
 
     private void HideCancel()

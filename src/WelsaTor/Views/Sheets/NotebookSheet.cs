@@ -62,7 +62,7 @@ public sealed class NotebookSheet : Sheet
 
         _avatarHint = new TextBlock
         {
-            Text = Tr.L("Logo, Wappen oder Foto — wird auf 128 px verkleinert.", "Logo, crest or photo — scaled down to 128 px."),
+            Text = AvatarHint,
             FontSize = 12.5,
             TextWrapping = TextWrapping.Wrap,
             VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center,
@@ -204,14 +204,18 @@ public sealed class NotebookSheet : Sheet
         }
     }
 
+    private static string AvatarHint => Tr.L("Logo, Wappen oder Foto — wird auf 128 px verkleinert.", "Logo, crest or photo — scaled down to 128 px.");
+
     private void RefreshAvatar()
     {
         // A throwaway notebook gives the preview the current colour and picture without touching
         // any stored notebook.
         var nb = new Notebook { Id = "nb-editor-preview", ColorHex = _color, Avatar = _avatar };
         _avatarHost.Child = NotebookAvatarView.Build(_state, nb, 44);
-        // The remove button is shown only while there is a picture to remove.
+        // The remove button is shown only while there is a picture to remove. A new picture, or
+        // none, replaces an earlier read error in the hint.
         _clearAvatar.IsVisible = _avatar.Length > 0;
+        _avatarHint.Text = AvatarHint;
     }
 
     /// <summary>Öffnet die Bildauswahl und verkleinert die Datei *abseits des

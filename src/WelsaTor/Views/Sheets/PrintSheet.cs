@@ -113,7 +113,7 @@ public sealed class PrintSheet : Sheet
                      $"{pages} pages written. The file is open — print it from there."));
             Close();
         }
-        catch (Exception error) when (error is System.IO.IOException or System.UnauthorizedAccessException or InvalidOperationException)
+        catch (Exception error)
         {
             _error = Tr.L("Drucken fehlgeschlagen: " + error.Message, "Printing failed: " + error.Message);
             // Rebuild also calls Footer again, which restores the enabled "Create PDF" button
