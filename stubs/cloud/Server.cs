@@ -128,7 +128,7 @@ public static class Server
                     results.Add(rec.DeepClone());
                 }
                 var changed = new JsonArray(a.Records.Values.Where(r => r.Seq > since).OrderBy(r => r.Seq)
-                    .Select(r => (JsonNode)r.Record.DeepClone()).ToArray());
+                    .Select(r => r.Record.DeepClone()).ToArray());
                 return Results.Json(new JsonObject { ["cursor"] = a.Seq, ["records"] = changed, ["results"] = results });
             }
         });

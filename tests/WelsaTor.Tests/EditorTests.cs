@@ -207,13 +207,13 @@ public class EditorTests
         var h = new Harness();
         Harness.Click(h.Find<Button>("BtnDisplay"));
         var popup = h.Find<Panel>("EditorRoot").Children.OfType<Avalonia.Controls.Primitives.Popup>().Single();
-        var panel = (Control)popup.Child!;
+        var panel = popup.Child!;
         h.Press(panel.GetVisualDescendants().OfType<TextBlock>().First(t => t.Text == "A+"));
         Assert.Equal(15, h.State.Prefs.EditorFontSize);
         Assert.Equal(15, Body(h).FontSize);
-        h.Press(((Control)popup.Child!).GetVisualDescendants().OfType<TextBlock>().First(t => t.Text == "Fira Code"));
+        h.Press(popup.Child!.GetVisualDescendants().OfType<TextBlock>().First(t => t.Text == "Fira Code"));
         Assert.Equal("firacode", h.State.Prefs.EditorMonoFont);
-        ((Control)popup.Child!).GetVisualDescendants().OfType<ToggleSwitch>().First().IsChecked = true;
+        popup.Child!.GetVisualDescendants().OfType<ToggleSwitch>().First().IsChecked = true;
         Assert.True(h.State.Prefs.TerminalMode);
         Assert.Equal(Color.Parse("#33ff7a"), ((SolidColorBrush)Body(h).Foreground!).Color);
         popup.IsOpen = false;

@@ -192,8 +192,8 @@ public sealed class NavigatorPanel : UserControl
     private Vector Clamp(Vector o)
     {
         var height = _card.Bounds.Height > 0 ? _card.Bounds.Height : 240;
-        var minX = -System.Math.Max(0, Bounds.Width - PanelWidth - 28);
-        var maxY = System.Math.Max(0, Bounds.Height - height - TopInset - SideInset);
-        return new Vector(System.Math.Min(0, System.Math.Max(minX, o.X)), System.Math.Min(maxY, System.Math.Max(0, o.Y)));
+        var minX = -Math.Max(0, Bounds.Width - PanelWidth - 28);
+        var maxY = Math.Max(0, Bounds.Height - height - TopInset - SideInset);
+        return new Vector(Math.Min(0, Math.Max(minX, o.X)), Math.Min(maxY, Math.Max(0, o.Y)));
     }
 }

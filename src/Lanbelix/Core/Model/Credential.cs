@@ -66,7 +66,7 @@ public sealed class Credential
     }
 
     /// <summary>the instant the login must be changed, null when it never expires</summary>
-    public double? ExpiryDate => ExpiryDays > 0 ? PasswordChanged + ExpiryDays * 86400.0 : (double?)null;
+    public double? ExpiryDate => ExpiryDays > 0 ? PasswordChanged + ExpiryDays * 86400.0 : null;
 
     /// <param name="needle">The text to look for, case-insensitively; blank matches everything.</param>
     /// <returns>whether the login shows for this search — across all its fields, not just the title</returns>

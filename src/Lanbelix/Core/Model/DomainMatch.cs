@@ -124,8 +124,8 @@ public static class DomainMatch
     }
 
     /// <summary>A credential and how it matched the page; <see cref="Kind"/> is
-    /// <see cref="DomainMatch.Kind.Exact"/> or <see cref="DomainMatch.Kind.Subdomain"/>.</summary>
-    public readonly record struct Match(Credential Credential, DomainMatch.Kind Kind);
+    /// <see cref="Kind.Exact"/> or <see cref="Kind.Subdomain"/>.</summary>
+    public readonly record struct Match(Credential Credential, Kind Kind);
 
     /// <summary>
     /// Every credential that matches the page, best first: exact before

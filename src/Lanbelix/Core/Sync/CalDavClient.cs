@@ -57,7 +57,7 @@ public sealed class CalDavClient
             if (headers != null) foreach (var (k, v) in headers)
                     if (!k.Equals("Content-Type", StringComparison.OrdinalIgnoreCase)) req.Headers.TryAddWithoutValidation(k, v);
 
-            System.Net.Http.HttpResponseMessage res;
+            HttpResponseMessage res;
             try { res = await Http.SendAsync(req, ct).ConfigureAwait(false); }
             catch (Exception ex) when ((ex is HttpRequestException or TaskCanceledException) && !ct.IsCancellationRequested)
             { throw new DavException(DavErrorKind.Transport, Tr.L("Server nicht erreichbar", "Server unreachable")); }

@@ -483,7 +483,7 @@ public sealed partial class CredentialEditor : Sheet
             {
                 new TextBlock { Text = shown, FontSize = 13.5,
                     VerticalAlignment = VerticalAlignment.Center,
-                    TextTrimming = Avalonia.Media.TextTrimming.CharacterEllipsis },
+                    TextTrimming = TextTrimming.CharacterEllipsis },
                 Ui.Icon("chevron.down", 10, "B.TextMute"),
             },
         };

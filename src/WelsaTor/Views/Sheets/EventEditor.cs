@@ -137,7 +137,7 @@ public sealed partial class EventEditor : Sheet
     /// <summary>
     /// Calendars without a known color fall back to a fixed default hex value.
     /// </summary>
-    Avalonia.Media.IBrush CalendarBrush(string id) => new SolidColorBrush(_state.Theme.BrandColor(_state.Dav.Calendar(id)?.ColorHex ?? "7a1ce0"));
+    IBrush CalendarBrush(string id) => new SolidColorBrush(_state.Theme.BrandColor(_state.Dav.Calendar(id)?.ColorHex ?? "7a1ce0"));
 
     string CalendarTitle(string id) => _state.Dav.Calendar(id)?.Title ?? Tr.L("Kein Kalender", "No calendar");
 

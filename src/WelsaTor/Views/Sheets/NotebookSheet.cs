@@ -1,5 +1,7 @@
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Input;
+using Avalonia.Layout;
 using Avalonia.Markup.Xaml.MarkupExtensions;
 using Avalonia.Media;
 using Avalonia.Platform.Storage;
@@ -25,9 +27,9 @@ public sealed class NotebookSheet : Sheet
     private readonly ColorPicker _picker;
     private readonly StackPanel _swatches = new()
     {
-        Orientation = Avalonia.Layout.Orientation.Horizontal,
+        Orientation = Orientation.Horizontal,
         Spacing = 7,
-        VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center,
+        VerticalAlignment = VerticalAlignment.Center,
     };
     private readonly Border _avatarHost;
     private readonly TextBlock _avatarHint;
@@ -65,10 +67,10 @@ public sealed class NotebookSheet : Sheet
             Text = AvatarHint,
             FontSize = 12.5,
             TextWrapping = TextWrapping.Wrap,
-            VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center,
+            VerticalAlignment = VerticalAlignment.Center,
             [!TextBlock.ForegroundProperty] = new DynamicResourceExtension("B.TextDim"),
         };
-        _avatarHost = new Border { Width = 44, Height = 44, VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center };
+        _avatarHost = new Border { Width = 44, Height = 44, VerticalAlignment = VerticalAlignment.Center };
         // Clearing sets an empty string rather than null, since RefreshAvatar reads
         // _avatar.Length.
         _clearAvatar = Ui.GhostButton(Tr.L("Entfernen", "Remove"), () => { _avatar = ""; RefreshAvatar(); });
@@ -103,7 +105,7 @@ public sealed class NotebookSheet : Sheet
         _hex[!TextBox.FontFamilyProperty] = new DynamicResourceExtension("F.Mono");
         _hex.KeyDown += (_, e) =>
         {
-            if (e.Key != Avalonia.Input.Key.Enter)
+            if (e.Key != Key.Enter)
             {
                 return;
             }
@@ -274,8 +276,8 @@ public sealed class NotebookSheet : Sheet
 /// passiert.</summary>
 public sealed class NotebookDeleteSheet : Sheet
 {
-    private readonly Avalonia.Controls.RadioButton _move;
-    private readonly Avalonia.Controls.ComboBox _target;
+    private readonly RadioButton _move;
+    private readonly ComboBox _target;
     private readonly List<string> _targetIds;
 
     /// <summary>
@@ -296,25 +298,25 @@ public sealed class NotebookDeleteSheet : Sheet
         lead.Text = Tr.L($"„{name}“ löschen? {noteCount} {(noteCount == 1 ? "Notiz ist" : "Notizen sind")} betroffen.", $"Delete “{name}”? {noteCount} {(noteCount == 1 ? "note is" : "notes are")} affected.");
         lead.FontSize = 15;
         lead.TextWrapping = TextWrapping.Wrap;
-        lead[!Avalonia.Controls.TextBlock.ForegroundProperty] = new DynamicResourceExtension("B.TextDim");
+        lead[!TextBlock.ForegroundProperty] = new DynamicResourceExtension("B.TextDim");
         Add(lead);
 
         // A unique group name keeps these two radio buttons from grouping with radio buttons in
         // any other open sheet.
-        var group = "nbdel-" + System.Guid.NewGuid().ToString("N");
+        var group = "nbdel-" + Guid.NewGuid().ToString("N");
         // With no targets there is nothing to select, so the index is -1.
         var combo = new ComboBox { MinWidth = 160, ItemsSource = targets.Select(t => t.Name).ToList(), SelectedIndex = targets.Count > 0 ? 0 : -1 };
-        combo.VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center;
+        combo.VerticalAlignment = VerticalAlignment.Center;
         _target = combo;
 
         // Die erste Option trägt ein Auswahlfeld: das Ziel steht so
         // unmissverständlich neben der Wahl, die es betrifft.
-        var moveRow = new Avalonia.Controls.StackPanel { Orientation = Avalonia.Layout.Orientation.Horizontal, Spacing = 8 };
-        moveRow.Children.Add(new TextBlock { Text = Tr.L("Notizen verschieben nach", "Move notes to"), VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center });
+        var moveRow = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
+        moveRow.Children.Add(new TextBlock { Text = Tr.L("Notizen verschieben nach", "Move notes to"), VerticalAlignment = VerticalAlignment.Center });
         moveRow.Children.Add(_target);
 
-        _move = new Avalonia.Controls.RadioButton { GroupName = group, Content = moveRow };
-        var delete = new Avalonia.Controls.RadioButton { GroupName = group, Content = Tr.L("Notizen endgültig löschen", "Delete the notes for good") };
+        _move = new RadioButton { GroupName = group, Content = moveRow };
+        var delete = new RadioButton { GroupName = group, Content = Tr.L("Notizen endgültig löschen", "Delete the notes for good") };
 
         // Die Verschieben-Option ist gesperrt, wenn kein weiteres Notizbuch da ist —
         // oder wenn das Notizbuch ohnehin keine Notiz hatte.

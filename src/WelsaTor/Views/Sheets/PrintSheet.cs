@@ -1,5 +1,7 @@
 using Avalonia.Controls;
 using Avalonia.Layout;
+using Avalonia.Markup.Xaml.MarkupExtensions;
+using Avalonia.Media;
 using Avalonia.Platform.Storage;
 using Lanbelix.Core;
 using Lanbelix.Core.Model;
@@ -63,8 +65,8 @@ public sealed class PrintSheet : Sheet
             Text = Tr.L("Lanbelix legt eine PDF-Datei an und öffnet sie — gedruckt wird dann aus dem Anzeigeprogramm, das auch den Druckerdialog stellt.",
                          "Lanbelix writes a PDF and opens it — printing then happens from the viewer, which also provides the printer dialog."),
             FontSize = 13,
-            TextWrapping = Avalonia.Media.TextWrapping.Wrap,
-            [!TextBlock.ForegroundProperty] = new Avalonia.Markup.Xaml.MarkupExtensions.DynamicResourceExtension("B.TextMute"),
+            TextWrapping = TextWrapping.Wrap,
+            [!TextBlock.ForegroundProperty] = new DynamicResourceExtension("B.TextMute"),
         });
 
         if (_error.Length > 0)
@@ -84,7 +86,7 @@ public sealed class PrintSheet : Sheet
         // A title that is empty or only whitespace becomes "Untitled", which also feeds the
         // suggested file name.
         var title = _note.Title.Trim().Length > 0 ? _note.Title.Trim() : Tr.L("Ohne Titel", "Untitled");
-        var destination = await StorageProvider.SaveFilePickerAsync(new Avalonia.Platform.Storage.FilePickerSaveOptions
+        var destination = await StorageProvider.SaveFilePickerAsync(new FilePickerSaveOptions
         {
             Title = Tr.L("PDF sichern", "Save PDF"),
             SuggestedFileName = DataExport.SafeName(title) + ".pdf",

@@ -123,7 +123,7 @@ public class Sheet : Window
     protected static TextBlock ErrorLabel()
     {
         var label = new TextBlock { FontSize = 13, TextWrapping = TextWrapping.Wrap, IsVisible = false };
-        label[!TextBlock.ForegroundProperty] = new Avalonia.Markup.Xaml.MarkupExtensions.DynamicResourceExtension("B.Danger");
+        label[!TextBlock.ForegroundProperty] = new DynamicResourceExtension("B.Danger");
         return label;
     }
 
@@ -169,7 +169,7 @@ public class Sheet : Window
         ShowInTaskbar = false;
         SystemDecorations = SystemDecorations.BorderOnly;
         WindowStartupLocation = WindowStartupLocation.CenterOwner;
-        this[!BackgroundProperty] = new Avalonia.Markup.Xaml.MarkupExtensions.DynamicResourceExtension("B.Surface");
+        this[!BackgroundProperty] = new DynamicResourceExtension("B.Surface");
 
         TextBlock titleText;
         _body = new StackPanel { Spacing = 12, Margin = new Thickness(18, 14) };
@@ -183,7 +183,7 @@ public class Sheet : Window
         // Header
         var header = new Grid { Margin = new Thickness(18, 16) };
         header.ColumnDefinitions = ColumnDefinitions.Parse("*,Auto");
-        header.Children.Add(new Avalonia.Controls.WrapPanel
+        header.Children.Add(new WrapPanel
         {
             Children =
             {
@@ -246,7 +246,7 @@ public sealed class ConfirmSheet : Sheet
     private ConfirmSheet(string title, string message, string confirmLabel, bool offerDontAsk) : base(title, 460)
     {
         var text = new TextBlock { Text = message, FontSize = 15, TextWrapping = TextWrapping.Wrap };
-        text[!TextBlock.ForegroundProperty] = new Avalonia.Markup.Xaml.MarkupExtensions.DynamicResourceExtension("B.TextDim");
+        text[!TextBlock.ForegroundProperty] = new DynamicResourceExtension("B.TextDim");
         Add(text);
         if (offerDontAsk)
         {
@@ -282,7 +282,7 @@ public sealed class MessageSheet : Sheet
     private MessageSheet(string title, string message) : base(title, 480)
     {
         var text = new TextBlock { Text = message, FontSize = 14, TextWrapping = TextWrapping.Wrap };
-        text[!TextBlock.ForegroundProperty] = new Avalonia.Markup.Xaml.MarkupExtensions.DynamicResourceExtension("B.TextDim");
+        text[!TextBlock.ForegroundProperty] = new DynamicResourceExtension("B.TextDim");
         Add(text);
         // No Cancel button — Enter confirms through the OK button being IsDefault.
         Footer("OK", () => true, showCancel: false);
