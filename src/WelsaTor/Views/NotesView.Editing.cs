@@ -42,7 +42,7 @@ public partial class NotesView : UserControl
 
     private void OnNoteListKey(object? sender, KeyEventArgs e)
     {
-        if (NotesList.ItemsSource is not System.Collections.Generic.IEnumerable<NoteRow> en) return;
+        if (NotesList.ItemsSource is not IEnumerable<NoteRow> en) return;
         var rows = en.ToList();
         if (rows.Count == 0) return;
         var idx = rows.FindIndex(r => r.Id == _state.SelectedNoteId);

@@ -23,7 +23,7 @@ public partial class NotesView : UserControl
     /// Each step applies size ± 1 from the value captured at build time, so the row must be rebuilt
     /// after apply for the next step to go further. A size of 13.6 shows as "14px".
     /// </summary>
-    private Avalonia.Controls.Control SizeRow(double size, Action<double> apply)
+    private Control SizeRow(double size, Action<double> apply)
     {
         var row = new Grid { ColumnDefinitions = ColumnDefinitions.Parse("*,Auto") };
         row.Children.Add(Ui.Label(Tr.L("Schriftgröße", "Text size"), 14));
@@ -40,7 +40,7 @@ public partial class NotesView : UserControl
         return row;
     }
 
-    private Avalonia.Controls.Border StepButton(string caption, Action onClick)
+    private Border StepButton(string caption, Action onClick)
     {
         var mark = new TextBlock
         {
@@ -50,19 +50,19 @@ public partial class NotesView : UserControl
         };
         // Dynamic resources let the buttons follow theme changes without being rebuilt.
         mark[!TextBlock.FontFamilyProperty] = new DynamicResourceExtension("F.Mono");
-        var button = new Avalonia.Controls.Border
+        var button = new Border
         {
             Width = 30, Height = 24, CornerRadius = new CornerRadius(7), BorderThickness = new Thickness(1),
             Child = mark,
         };
-        button[!Avalonia.Controls.Border.BackgroundProperty] = new DynamicResourceExtension("B.Surface2");
-        button[!Avalonia.Controls.Border.BorderBrushProperty] = new DynamicResourceExtension("B.Border");
+        button[!Border.BackgroundProperty] = new DynamicResourceExtension("B.Surface2");
+        button[!Border.BorderBrushProperty] = new DynamicResourceExtension("B.Border");
         // Only a left click triggers the action.
         button.PointerPressed += (_, e) => { if (IsLeftClick(button, e)) onClick(); };
         return button;
     }
 
-    private Avalonia.Controls.Control FontRow(string label, bool active, Action onClick)
+    private Control FontRow(string label, bool active, Action onClick)
     {
         var grid = new Grid { ColumnDefinitions = ColumnDefinitions.Parse("*,Auto"), Margin = new Thickness(0,1) };
         var name = Ui.Label(label, 13.5); name.VerticalAlignment = VerticalAlignment.Center;
@@ -76,14 +76,14 @@ public partial class NotesView : UserControl
             Grid.SetColumn(check, 1);
             grid.Children.Add(check);
         }
-        var host = new Avalonia.Controls.Border { Padding = new Thickness(8,5), CornerRadius = new CornerRadius(7),
+        var host = new Border { Padding = new Thickness(8,5), CornerRadius = new CornerRadius(7),
             Background = Brushes.Transparent, Child = grid };
         Ui.Hoverable(host, "Transparent", "B.Surface2");
         host.PointerPressed += (_, e) => { if (IsLeftClick(host, e)) onClick(); };
         return host;
     }
 
-    private static Avalonia.Controls.Control ToggleCell(bool isOn, Action<bool> onChange)
+    private static Control ToggleCell(bool isOn, Action<bool> onChange)
     {
         var toggle = WelsaTor.Components.Ui.Toggle(isOn, onChange);
         toggle.VerticalAlignment = VerticalAlignment.Center;
@@ -94,10 +94,10 @@ public partial class NotesView : UserControl
 
     // Notebook swatch palette.
     private static readonly string[] NbColors = { "ff2d78", "22e6ff", "7a1ce0", "6a7098", "34c759", "ff9f0a" };
-    private static readonly Avalonia.Media.SolidColorBrush TerminalText =
-        new(Avalonia.Media.Color.Parse("#33ff7a"));
-    private static readonly Avalonia.Media.SolidColorBrush TerminalBg =
-        new(Avalonia.Media.Color.Parse("#05080a"));
+    private static readonly SolidColorBrush TerminalText =
+        new(Color.Parse("#33ff7a"));
+    private static readonly SolidColorBrush TerminalBg =
+        new(Color.Parse("#05080a"));
     // Replace the content with a centered glyph with an explicit size.
     internal static void SetGlyphContent(ContentControl host, string glyph, double size = 15)
     {
