@@ -16,7 +16,7 @@ using System.Collections.Generic;
 
 namespace WelsaTor.Views;
 
-/// Notes tab: note list, source ↔ preview toggle, markdown preview.
+// Rows of the display options popup, glyph content, the note drag and the caret blink.
 public partial class NotesView : UserControl
 {
     /// <summary>

@@ -17,6 +17,8 @@ using Avalonia.VisualTree;
 
 namespace WelsaTor.Views;
 
+// Adding and reordering notes, title and body edits, deletion, view modes, caret, toolbar state
+// and Markdown insertion.
 public partial class NotesView : UserControl
 {
     // Legt ein neues Notizbuch an, optional direkt in einem Ordner.
