@@ -85,7 +85,7 @@ public partial class NotesView : UserControl
 
     private static Control ToggleCell(bool isOn, Action<bool> onChange)
     {
-        var toggle = WelsaTor.Components.Ui.Toggle(isOn, onChange);
+        var toggle = Ui.Toggle(isOn, onChange);
         toggle.VerticalAlignment = VerticalAlignment.Center;
         // The toggle goes in column 1 of the caller's "*,Auto" row grid.
         Grid.SetColumn(toggle, 1);
